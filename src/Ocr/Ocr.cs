@@ -1,0 +1,3 @@
+namespace Glean.Ocr;
+
+public enum LayoutMode { Paragraphs, Lines, Table }
