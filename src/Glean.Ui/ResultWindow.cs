@@ -294,8 +294,8 @@ public sealed class ResultWindow : Window
         Say("Reading…");
         try
         {
-            var request = new Request(_language, _layout, Shaped: true,
-                Lookups: true, Validate: true);
+            var request = new Request(_language, _layout, FindCodes: true,
+                CleanUp: true, SecondLook: true);
             var result = await Recognizer.Run(_o.Pixels, request);
             _o.Result = result;
             Fill();

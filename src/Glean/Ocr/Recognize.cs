@@ -44,7 +44,13 @@ public static class Recognizer
 
             var maxSide = windows ? WindowsEngine.MaxSide : 8000;
             var maxPixels = windows ? 14_000_000 : 9_000_000;
-            var scale = Preprocess.Fit(plan.Scale, source.W, source.H, maxSide - 8, maxPixels);
+            // The limits bound the picture as it is read: turned, its box is larger than the source.
+            double FitTurned(double s)
+            {
+                double r = plan.AngleDeg * Math.PI / 180, c = Math.Abs(Math.Cos(r)), n = Math.Abs(Math.Sin(r));
+                return Preprocess.Fit(s, (int)Math.Ceiling(source.W * c + source.H * n), (int)Math.Ceiling(source.W * n + source.H * c), maxSide - 8, maxPixels);
+            }
+            var scale = FitTurned(plan.Scale);
 
             var (ready, map) = Preprocess.Resample(prepared, scale, plan.AngleDeg);
             var lines = await Read(ready);
@@ -72,7 +78,7 @@ public static class Recognizer
                 if (rq.SecondLook && words.Count > 0 && (long)ready.W * ready.H <= 6_000_000)
                 {
                     // Where the limits leave no room to read it bigger, it is read smaller instead.
-                    var bigger = Preprocess.Fit(scale * 1.3, source.W, source.H, maxSide - 8, maxPixels);
+                    var bigger = FitTurned(scale * 1.3);
                     if (bigger < scale * 1.15) bigger = scale * 0.78;
                     var (ready2, map2) = Preprocess.Resample(prepared, bigger, plan.AngleDeg);
                     var again = (await Read(ready2)).SelectMany(l => l.Words).ToList();

@@ -25,6 +25,7 @@ public sealed class LicencePage : PageBase
     readonly Button _manage;
     readonly StackPanel _keyPanel;
     readonly StackPanel _ownerPanel;
+    readonly StackPanel _history;
     readonly TextBlock _updateText;
     readonly Button _updateCheck;
     readonly Button _install;
@@ -68,6 +69,12 @@ public sealed class LicencePage : PageBase
             Kit.T("Enter the licence key from your purchase email to unlock everything on this PC.", 13, Kit.Dim, wrap: true),
             Line(_key, _activate, _buy));
         _ownerPanel = Kit.Stack(0, Line(_check, _deactivate, _manage));
+        // After the trial the history is still the user's: the same export and delete as the History and Settings pages.
+        var export = Btn("Export as text…");
+        var wipe = Btn("Delete everything");
+        export.Click += (_, _) => Say(HistoryPage.Export() ?? "");
+        wipe.Click += (_, _) => Say(HistoryPage.DeleteAll(this) ?? "");
+        _history = Kit.Stack(10, Kit.T("Your history is kept on this PC.", 13, Kit.Dim, wrap: true), Line(export, wipe));
 
         _activate.Click += async (_, _) => await Activate();
         _key.KeyDown += async (_, e) => { if (e.Key == Key.Enter) await Activate(); };
@@ -96,7 +103,7 @@ public sealed class LicencePage : PageBase
 
         Content = Kit.Stack(14,
             Kit.Card(Kit.Stack(8, _state, _message, _detail)),
-            Kit.Card(Kit.Stack(12, _keyPanel, _ownerPanel, _note)),
+            Kit.Card(Kit.Stack(12, _keyPanel, _ownerPanel, _history, _note)),
             Kit.Titled("What a licence includes", Kit.Stack(12,
                 features,
                 Kit.T("A licence is a one-time purchase for one PC and covers every version released in the following 12 months. "
@@ -125,8 +132,8 @@ public sealed class LicencePage : PageBase
         _state.Foreground = s.State == LicenceState.Licensed ? Kit.Good : (s.CanRun ? Kit.Accent : Kit.Watch);
         _message.Text = s.State switch
         {
-            LicenceState.ActiveTrial => "Everything works during the trial. After it ends, Glean stops working until a licence key is entered; your history is kept, and you can still export or delete it.",
-            LicenceState.TrialEnded => "The trial has ended. Enter a licence key to carry on.",
+            LicenceState.Trial => "Everything works during the trial. After it ends, Glean stops working until a licence key is entered; your history is kept, and you can still export or delete it.",
+            LicenceState.TrialExpired => "The trial has ended. Enter a licence key to carry on.",
             _ => s.Message,
         };
 
@@ -145,6 +152,7 @@ public sealed class LicencePage : PageBase
         var keyOnThisPc = s.Licence is not null;
         _keyPanel.Visibility = keyOnThisPc ? Visibility.Collapsed : Visibility.Visible;
         _ownerPanel.Visibility = keyOnThisPc ? Visibility.Visible : Visibility.Collapsed;
+        _history.Visibility = s.CanRun ? Visibility.Collapsed : Visibility.Visible;
         _note.Visibility = _note.Text == "" ? Visibility.Collapsed : Visibility.Visible;
     }
 

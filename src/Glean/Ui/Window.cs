@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Glean.Core;
-using Glean.Features.Area;
 using Glean.Ocr;
 
 namespace Glean.Ui;

@@ -293,8 +293,8 @@ public static class Preprocess
     /// the filter weights do not accumulate rounding across two passes.</summary>
     private static Gray ScaleOnly(Gray g, double scale)
     {
-        int ow = Math.Max(1, (int)Math.Round(g.W * scale)), oh = Math.Max(1, (int)Math.Round(g.H * scale));
-        double fx = (double)g.W / ow, fy = (double)g.H / oh;
+        int ow = Math.Max(1, (int)Math.Round(g.W * scale)), oh = Math.Max(1, (int)Math.Round(g.H * ow / (double)g.W));
+        double fx = (double)g.W / ow, fy = fx;
         var (firstX, weightX) = ResampleWeights(ow, g.W, fx, Math.Max(1, fx));
 
         var mid = new float[ow * g.H];

@@ -80,20 +80,7 @@ public sealed class SettingsPage : PageBase
         };
         var wipe = Kit.Ghost("Delete everything");
         wipe.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-        wipe.Click += (_, _) =>
-        {
-            var count = App.Data.Count();
-            if (System.Windows.MessageBox.Show(System.Windows.Window.GetWindow(this),
-                    $"Delete all {count:N0} grabs in the history, with their pictures?\n\n"
-                    + "This cannot be undone.",
-                    "Glean", System.Windows.MessageBoxButton.OKCancel,
-                    System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.OK)
-                return;
-            App.Data.DeleteAllHistory();
-            Grabs.Forget();
-            Grabs.RaiseChanged();
-            _historyNote.Text = "The history is empty: every grab and every picture was removed.";
-        };
+        wipe.Click += (_, _) => _historyNote.Text = HistoryPage.DeleteAll(this) ?? _historyNote.Text;
 
         var theme = Kit.Pills(
             new[] { ("Follow Windows", 0), ("Light", 1), ("Dark", 2) },

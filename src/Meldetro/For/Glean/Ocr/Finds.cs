@@ -17,9 +17,9 @@ public static partial class Finds
     {
         foreach (Match m in LinkPattern().Matches(text))
         {
-            if (m.Index > 0 && text[m.Index - 1] == '@') continue; // part of an email address
+            if (m.Index > 0 && text[m.Index - 1] == '@' || text.Length > m.Index + m.Length && text[m.Index + m.Length] == '@') continue; // part of an email address
             var raw = m.Value.TrimEnd('.', ',', ')', ';', ':');
-            return raw.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? raw : "https://" + raw;
+            return raw.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || raw.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? raw : "https://" + raw;
         }
         return null;
     }

@@ -1,5 +1,6 @@
 using Glean.Core;
 using Tesseract;
+using Pix = Tesseract.Pix;
 
 namespace Glean.Ocr;
 
