@@ -117,8 +117,9 @@ public sealed class App : Application
         menu.Items.Add(new Forms.ToolStripSeparator());
 
         var languages = new Forms.ToolStripMenuItem("Language");
-        var chosen = Languages.Available().Any(l => l.Id == s.Language) ? s.Language : Languages.Auto;
-        foreach (var (name, id) in Languages.Available().Select(l => (l.Name, l.Id)).Prepend(("Automatic", Languages.Auto)))
+        var available = Languages.Available();
+        var chosen = available.Any(l => l.Id == s.Language) ? s.Language : Languages.Auto;
+        foreach (var (name, id) in available.Select(l => (l.Name, l.Id)).Prepend(("Automatic", Languages.Auto)))
             languages.DropDownItems.Add(new Forms.ToolStripMenuItem(name, null, (_, _) =>
             {
                 var fresh = Data.LoadSettings();
