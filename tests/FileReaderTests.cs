@@ -27,7 +27,7 @@ public class FileReaderTests
         Assert.Equal("--- Page 1 ---\nThe first page says hello.\n\n--- Page 2 ---\nThe second page says goodbye.", text);
         Assert.Equal(new FileReader.PdfSummary(2, 2, 0), summary);
         Assert.Equal(path + ".txt", job.SavedAs);
-        Assert.Equal([0xEF, 0xBB, 0xBF, .. System.Text.Encoding.UTF8.GetBytes(text.Replace("\n", Environment.NewLine))], File.ReadAllBytes(job.SavedAs));
+        Assert.Equal([0xEF, 0xBB, 0xBF, .. System.Text.Encoding.UTF8.GetBytes(text.Replace("\n", Environment.NewLine))], File.ReadAllBytes(path + ".txt"));
     }
 
     [Theory]
