@@ -110,6 +110,7 @@ public static class FileReader
 
     private static Picture RenderPicture(Windows.Storage.Streams.InMemoryRandomAccessStream stream)
     {
+        stream.Seek(0);
         using var read = stream.AsStreamForRead();
         return Picture.From(BitmapDecoder.Create(read, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0]);
     }

@@ -122,7 +122,6 @@ public static class Languages
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Glean");
 
-        Downloads++;
         using var response = await http.GetAsync(Source + code + ".traineddata",
             HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
@@ -150,6 +149,7 @@ public static class Languages
             throw new IOException("The download was not a language file.");
         }
         File.Move(part, final, overwrite: true);
+        Downloads++;
         Log.Write($"Language data added: {code} ({Fmt.Size(done)}).");
     }
 

@@ -62,6 +62,7 @@ public sealed class MainWindow : Window
 
     void Show(PageBase page)
     {
+        if (page.Parent is Border old) old.Child = null;
         var body = new Border { Child = page, Padding = new(24, 20, 24, 24) };
         _shown.Content = page.Fills ? body : new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         _shown.Tag = page;

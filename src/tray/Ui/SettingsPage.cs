@@ -19,7 +19,7 @@ public sealed class SettingsPage : PageBase
 
     readonly StackPanel _keys = new();
     readonly TextBox _excluded = new() { AcceptsReturn = true, TextAlignment = System.Windows.TextAlignment.Left, Height = 150, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, TextWrapping = System.Windows.TextWrapping.NoWrap };
-    readonly TextBox _days = Kit.Input(70, "");
+    TextBox _days = Kit.Input(70, "");
     readonly TextBlock _historyNote = Kit.T("", 12.5, Kit.Good);
     readonly StackPanel _body = new();
 
@@ -39,6 +39,7 @@ public sealed class SettingsPage : PageBase
         var s = App.Data.LoadSettings();
         _body.Children.Clear();
         _capturing = null;
+        _days = Kit.Input(70, "");
         BuildKeys();
 
         var always = Kit.Check("Always open the result window after a grab", s.AlwaysOpenResult);
