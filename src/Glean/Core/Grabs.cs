@@ -45,14 +45,14 @@ public static class Grabs
         string what)
     {
         if (AutoSelectTitle is null) return true;
-        foreach (var h in new[] { (area.X + 1, area.Y + 1), (area.Right - 2, area.Y + 1),
+        foreach (var (x, y) in new[] { (area.X + 1, area.Y + 1), (area.Right - 2, area.Y + 1),
                 (area.X + 1, area.Bottom - 2), (area.Right - 2, area.Bottom - 2),
                 (area.X + area.Width / 2, area.Y + area.Height / 2) })
         {
-            var w = Core.Wins.At(windows, h.Item1, h.Item2);
+            var w = Core.Wins.At(windows, x, y);
             if (w is not null && w.Title == AutoSelectTitle && w.Bounds.Contains(area.X, area.Y)
                 && w.Bounds.Contains(area.Right - 1, area.Bottom - 1)) continue;
-            Core.Log.Write($"Test guard: {what} refused. The test window is not on top at {h.Item1},{h.Item2}; nothing was read.");
+            Core.Log.Write($"Test guard: {what} refused. The test window is not on top at {x},{y}; nothing was read.");
             return false;
         }
         return true;
@@ -234,8 +234,8 @@ public static class Grabs
             Layout = (int)o.Result.Layout,
             Codes = o.Result.Codes,
             // positions as fractions of the picture, so they survive the picture being shrunk
-            Words = [.. o.Result.Words.Where((Ocr.Word x) => x.Start >= 0)
-                .Select((Ocr.Word x) => new Core.SavedWord { X = x.Source.X / w, Y = x.Source.Y / h,
+            Words = [.. o.Result.Words.Where(x => x.Start >= 0)
+                .Select(x => new Core.SavedWord { X = x.Source.X / w, Y = x.Source.Y / h,
                     W = x.Source.W / w, H = x.Source.H / h, Size = x.Start, Line = x.Length, IsLowConfidence = x.Low })],
         };
     }
@@ -261,8 +261,8 @@ public static class Grabs
             LanguageName = e.Language,
             Layout = (Ocr.LayoutMode)e.Layout,
             Codes = e.Codes,
-            Words = [.. e.Words.Where((Core.SavedWord x) => x.Size >= 0 && x.Size + x.Line <= e.Text.Length)
-                .Select((Core.SavedWord x) => new Ocr.Word
+            Words = [.. e.Words.Where(x => x.Size >= 0 && x.Size + x.Line <= e.Text.Length)
+                .Select(x => new Ocr.Word
                 {
                     Text = e.Text.Substring(x.Size, x.Line),
                     Source = new Ocr.Box(x.X * w, x.Y * h, x.W * w, x.H * h),
@@ -303,8 +303,8 @@ public static class Pasteboard
                 var bytes = (nuint)(chars.Length * 2);
                 var mem = GlobalAlloc(GMemMoveable, bytes);
                 if (mem == 0) return false;
-                var lock_ = GlobalLock(mem);
-                Marshal.Copy(chars, 0, lock_, chars.Length);
+                var target = GlobalLock(mem);
+                Marshal.Copy(chars, 0, target, chars.Length);
                 GlobalUnlock(mem);
                 if (SetClipboardData(CfUnicodeText, mem) != 0) return true;
                 GlobalFree(mem);

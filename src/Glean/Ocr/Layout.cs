@@ -312,14 +312,14 @@ public static class Layout
         foreach (var r in rows) r.Sort((a, b) => a.Box.X.CompareTo(b.Box.X));
 
         double minX = words.Min(w => w.Box.X), maxX = words.Max(w => w.Box.Right);
-        int W = (int)Math.Ceiling(maxX - minX) + 2;
-        var cover = new int[W];
+        int width = (int)Math.Ceiling(maxX - minX) + 2;
+        var cover = new int[width];
         foreach (var row in rows)
         {
             // Adjacent words count as one run, so a table's ordinary word space never
             // reads as a gutter; only consistently wider gaps become columns.
             double runStart = row[0].Box.X, runEnd = row[0].Box.Right;
-            void Mark() { for (int x = (int)(runStart - minX); x <= (int)(runEnd - minX) && x < W; x++) cover[x]++; }
+            void Mark() { for (int x = (int)(runStart - minX); x <= (int)(runEnd - minX) && x < width; x++) cover[x]++; }
             for (int i = 1; i < row.Count; i++)
             {
                 if (row[i].Box.X - runEnd > Math.Max(row[i].Box.H, h) * 0.75)
@@ -335,18 +335,18 @@ public static class Layout
         // With three or more rows to confirm it, a narrower gap counts as a column.
         double minGap = h * (rows.Count >= 3 ? 0.7 : 1.2);
         var cols = new List<double>();
-        int runLen = -1;
-        for (int x = 0; x < W; x++)
+        int clearStart = -1;
+        for (int x = 0; x < width; x++)
         {
             bool clear = cover[x] <= max;
-            if (clear && runLen < 0) runLen = x;
-            if (!clear || x == W - 1)
+            if (clear && clearStart < 0) clearStart = x;
+            if (!clear || x == width - 1)
             {
-                if (runLen >= 0)
+                if (clearStart >= 0)
                 {
-                    if (runLen > 0 && x < W - 1 && x - runLen >= minGap)
-                        cols.Add(minX + (runLen + x) / 2.0);
-                    runLen = -1;
+                    if (clearStart > 0 && x < width - 1 && x - clearStart >= minGap)
+                        cols.Add(minX + (clearStart + x) / 2.0);
+                    clearStart = -1;
                 }
             }
         }

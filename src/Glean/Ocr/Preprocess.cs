@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 
 namespace Glean.Ocr;
 
-/// <summary>Stage 1: prepare the image. Otsu threshold, invert if dark, stretch contrast,
+/// <summary>Prepares the image. Otsu threshold, invert if dark, stretch contrast,
 /// and estimate the two numbers that really matter: glyph height (decides whether
 /// the image is too small for the engine) and skew angle.</summary>
 public static class Preprocess
@@ -102,8 +102,8 @@ public static class Preprocess
                 lab[i] = lb;
             }
 
-        int n2 = par.Count;
-        int[] minY = new int[n2], maxY = new int[n2], minX = new int[n2], maxX = new int[n2], count = new int[n2];
+        int labels = par.Count;
+        int[] minY = new int[labels], maxY = new int[labels], minX = new int[labels], maxX = new int[labels], count = new int[labels];
         Array.Fill(minY, int.MaxValue); Array.Fill(minX, int.MaxValue);
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
@@ -117,7 +117,7 @@ public static class Preprocess
             }
 
         var heights = new List<int>();
-        for (int l = 1; l < n2; l++)
+        for (int l = 1; l < labels; l++)
         {
             if (count[l] <= 0) continue;
             int ch = maxY[l] - minY[l] + 1, cw = maxX[l] - minX[l] + 1;
