@@ -9,8 +9,8 @@ public sealed record Mapping(double Scale, double AngleDeg, double SrcCx, double
     /// <summary>a point of the recognized (rotated) image, in source coordinates</summary>
     public (double x, double y) ToSource(double x, double y)
     {
-        var rad = AngleDeg * System.Math.PI / 180;
-        double cos = System.Math.Cos(rad), sin = System.Math.Sin(rad);
+        var rad = AngleDeg * Math.PI / 180;
+        double cos = Math.Cos(rad), sin = Math.Sin(rad);
         double dx = (x - OutCx) / Scale, dy = (y - OutCy) / Scale;
         return (dx * cos - dy * sin + SrcCx, dx * sin + dy * cos + SrcCy);
     }
@@ -21,8 +21,8 @@ public sealed record Mapping(double Scale, double AngleDeg, double SrcCx, double
         var (x0, y0, x1, y1) = (double.MaxValue, double.MaxValue, double.MinValue, double.MinValue);
         foreach (var (x, y) in corners)
         {
-            x0 = System.Math.Min(x0, x); x1 = System.Math.Max(x1, x);
-            y0 = System.Math.Min(y0, y); y1 = System.Math.Max(y1, y);
+            x0 = Math.Min(x0, x); x1 = Math.Max(x1, x);
+            y0 = Math.Min(y0, y); y1 = Math.Max(y1, y);
         }
         return new Box(x0, y0, x1 - x0, y1 - y0);
     }

@@ -1,6 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-
 namespace Glean.Ocr;
 
 /// <summary>axis-aligned rectangle on the source picture (pixels)</summary>
@@ -11,13 +8,13 @@ public readonly record struct Box(double X, double Y, double W, double H)
     public double MidY => Y + H / 2;
 
     /// <summary>box covering a set of boxes</summary>
-    public static Box Around(System.Collections.Generic.IEnumerable<Box> boxes)
+    public static Box Around(IEnumerable<Box> boxes)
     {
         double x = double.MaxValue, y = double.MaxValue, r = double.MinValue, b = double.MinValue;
         foreach (var box in boxes)
         {
-            x = System.Math.Min(x, box.X); y = System.Math.Min(y, box.Y);
-            r = System.Math.Max(r, box.Right); b = System.Math.Max(b, box.Bottom);
+            x = Math.Min(x, box.X); y = Math.Min(y, box.Y);
+            r = Math.Max(r, box.Right); b = Math.Max(b, box.Bottom);
         }
         return x == double.MaxValue ? default : new Box(x, y, r - x, b - y);
     }
@@ -64,6 +61,6 @@ public sealed class Recognition
     public double Ms { get; set; }
 
     /// <summary>words recognized unreliably</summary>
-    public int LowCount => System.Linq.Enumerable.Count(Words, w => w.Low && w.Start >= 0);
+    public int LowCount => Words.Count(w => w.Low && w.Start >= 0);
     public string? Problem { get; set; }
 }

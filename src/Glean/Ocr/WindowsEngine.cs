@@ -16,9 +16,7 @@ public static class WindowsEngine
     {
         try
         {
-            var list = new List<(string, string)>();
-            list.AddRange(OcrEngine.AvailableRecognizerLanguages.Select(l => (l.LanguageTag, l.DisplayName)));
-            return list;
+            return [.. OcrEngine.AvailableRecognizerLanguages.Select(l => (l.LanguageTag, l.DisplayName))];
         }
         catch (Exception ex) { Log.Write("Windows recogniser: " + ex.Message); return new(); }
     }

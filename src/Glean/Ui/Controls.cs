@@ -73,10 +73,8 @@ public sealed class Table : Grid
             RowDefinitions.Add(new() { Height = GridLength.Auto });
             for (int c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var text = rows[r][c];
-                var size = 12.5;
                 var brush = color?.Invoke(r, c);
-                Add(Kit.T(text, size, brush ?? (c == 0 ? Kit.Fg : Kit.Dim)), r + 1, c, 7, 0);
+                Add(Kit.T(rows[r][c], 12.5, brush ?? (c == 0 ? Kit.Fg : Kit.Dim)), r + 1, c, 7, 0);
             }
         }
     }

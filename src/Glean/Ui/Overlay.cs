@@ -243,7 +243,7 @@ public sealed class Overlay
             _languageText = new TextBlock();
             _layoutText = new TextBlock();
 
-            var bar = new Border
+            _bar = new Border
             {
                 Child = new StackPanel
                 {
@@ -269,8 +269,7 @@ public sealed class Overlay
                 Margin = new(0, 18, 0, 0),
                 Cursor = Cursors.Arrow
             };
-            TextElement.SetFontSize(bar, 12.5);
-            _bar = bar;
+            TextElement.SetFontSize(_bar, 12.5);
 
             _canvas = new Canvas();
             foreach (var shade in new[] { _top, _bottom, _left, _right })

@@ -143,9 +143,9 @@ public sealed class ResultWindow : Window
             FontSize = 14,
             Foreground = Kit.Fg,
             // Paragraphs reflow to fit; the other layouts keep their lines.
-            PageWidth = (int)result.Layout == 0 ? double.NaN : 4000
+            PageWidth = result.Layout == LayoutMode.Paragraphs ? double.NaN : 4000
         };
-        var para = new Paragraph { Margin = new(0, 0, 0, (int)result.Layout == 0 ? 8 : 0) };
+        var para = new Paragraph { Margin = new(0, 0, 0, result.Layout == LayoutMode.Paragraphs ? 8 : 0) };
         var text = result.Text.Length > 0 ? result.Text : _o.Text;
         int pos = 0;
         var tint = Kit.Alpha(Kit.Accent, 72);
@@ -263,7 +263,7 @@ public sealed class ResultWindow : Window
             ("Paragraphs", "0"), ("Keep line breaks", "1"), ("Table (best effort)", "2")
         }, ((int)_layout).ToString(), v =>
         {
-            _layout = (Glean.Ocr.LayoutMode)int.Parse(v);
+            _layout = (LayoutMode)int.Parse(v);
             _ = ReadAgain();
         });
         var names = new List<(string Name, string Id)> { ("Automatic", "auto") };
